@@ -1,5 +1,6 @@
 // Replacement for the Wavelib library, which can't be had here: reads a RIFF WAVE file's chunks,
 // with only the members that WaveEncoder and the encoder tool stand-ins call.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -195,7 +196,7 @@ namespace Wavelib
                 byte[] bytes = body.ReadBytes((int)(size + (size & 1)));
                 if (name == "labl" && size >= 4)
                 {
-                    labels[System.BitConverter.ToUInt32(bytes, 0)] = Encoding.ASCII.GetString(bytes, 4, (int)size - 4).TrimEnd('\0');
+                    labels[BitConverter.ToUInt32(bytes, 0)] = Encoding.ASCII.GetString(bytes, 4, (int)size - 4).TrimEnd('\0');
                 }
             }
         }
