@@ -127,8 +127,13 @@ namespace WaveEncoder
             {                
                 // Wait for Xma2Encode.exe to finish executing
                 processArray[i].WaitForExit();
+            }
+
+            for (int i = 0; i < fileCount; i++)
+            {
                 if (processArray[i].ExitCode != 0)
                 {
+                    Array.ForEach(outputFiles, File.Delete);
                     throw new Exception("xma2encode.exe returned " + processArray[i].ExitCode);
                 }
             }

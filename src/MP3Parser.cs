@@ -163,8 +163,8 @@ namespace WaveEncoder
                     int paddingBit = (mp3Data[i + 2] >> 1) & 0x01;
                     int paddingSlotBytes = paddingBit * ms_mpegSlotBytes[layer];
 
-                    // Samples per frame
-                    int samplesPerFrame = 1152;
+                    // Samples per frame; MPEG-2 and 2.5 Layer III frames hold half as many
+                    int samplesPerFrame = (version != (int)audMpegVersions.Mpeg1 && layer == (int)audMpegLayers.Layer3) ? 576 : 1152;
 
                     // Calculate frame length
                     int frameLength = ((samplesPerFrame / 8 * bitrate) / sampleRate) + paddingSlotBytes;

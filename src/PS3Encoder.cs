@@ -195,6 +195,10 @@ namespace WaveEncoder
 
                 // Wait for msenc.exe to finish executing
                 process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new Exception("msenc.exe returned " + process.ExitCode);
+                }
                 m_postEncodeHeadroom = 0;
 
                 // The seek table is built by parsing the produced MP3 frames.

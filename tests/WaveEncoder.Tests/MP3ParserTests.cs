@@ -44,6 +44,15 @@ namespace WaveEncoder.Tests
             Assert.Equal(new byte[] { 0x01, 0xA1, 0x01, 0xA2, 0x01, 0xA1 }, table);
         }
 
+        [Fact]
+        public void Mpeg2Layer3Frames_HoldHalfTheSamples()
+        {
+            // MPEG-2 Layer III, 64 kbps, 22050 Hz: 576 samples in 208 bytes.
+            byte[] table = SeekTable(Frame(208, 0xFF, 0xF3, 0x80), Frame(208, 0xFF, 0xF3, 0x80));
+
+            Assert.Equal(new byte[] { 0x00, 0xD0, 0x00, 0xD0 }, table);
+        }
+
         [Theory]
         [InlineData(0xE8, 0x90, "Invalid MPEG version")]
         [InlineData(0xF9, 0x90, "Invalid MPEG layer")]

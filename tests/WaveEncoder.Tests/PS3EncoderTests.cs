@@ -50,5 +50,22 @@ namespace WaveEncoder.Tests
                 Assert.Equal(new[] { "HIT=50" }, run.Markers());
             }
         }
+
+        [Fact]
+        public void Streamed_EncoderFailureFailsTheBuild()
+        {
+            using (var run = new WaveRun())
+            {
+                run.WriteWave(16000, null, false);
+                // Three channels, which the stream encoder can't take.
+                byte[] wave = run.Read("TONE.WAV");
+                wave[22] = 3;
+                File.WriteAllBytes(Path.Combine(run.Folder, "TONE.WAV"), wave);
+                run.WriteProperties("");
+
+                Assert.Equal(255, run.Start(Args + " -streamingblockbytes 2048"));
+                Assert.Contains("msenc.exe returned 1", run.Errors);
+            }
+        }
     }
 }
