@@ -169,8 +169,6 @@ namespace WaveEncoder
                     // Calculate frame length
                     int frameLength = ((samplesPerFrame / 8 * bitrate) / sampleRate) + paddingSlotBytes;
 
-                    // Extract the channel bits
-                    int channels = (mp3Data[i + 1] & 0x1);                   
                     seekTable.Add((ushort)frameLength);
                     // Skips to the next frame; the loop's own increment supplies the final +1.
                     i = i + frameLength - 1;
