@@ -447,7 +447,7 @@ namespace WaveEncoder
                 {
                     // Sample position to milliseconds using the built sample rate. Example:
                     // position 44100 at 44100 Hz gives 1000.
-                    var milliseconds = (uint)((float)marker.Position / ((float)WaveProperties.BuiltAsset.SampleRate / 1000.0f));
+                    var milliseconds = (uint)(marker.Position / (WaveProperties.BuiltAsset.SampleRate / 1000.0f));
                     chunk.AddMarker(marker.Name, milliseconds.ToString());
 
                     // The binary marker chunk keeps sample positions, while the properties get

@@ -108,8 +108,7 @@ namespace WaveEncoder
                 StringBuilder stringBuilder = new StringBuilder();
                 // Maps compression 1..100 to a band 0..9. Example: 35 gives 10 - ceil(3.5) = 6; 0
                 // gives 10, which is folded to 9.
-                float overall = 10.0f - (float)Math.Ceiling((float)((float)compression / 10.0f));
-                Int32 compressionOffsetLegacy = (int)overall;
+                int compressionOffsetLegacy = (int)(10.0f - (float)Math.Ceiling(compression / 10.0f));
                 if (compressionOffsetLegacy == 10)
                 {
                     compressionOffsetLegacy = 9;
@@ -280,7 +279,7 @@ namespace WaveEncoder
                 WaveMetadataMarkerChunk markerChunk = new WaveMetadataMarkerChunk(Platform);
                 foreach (bwMarker marker in WaveFile.Markers)
                 {
-                    var milliseconds = (uint)((float)marker.Position / ((float)WaveProperties.BuiltAsset.SampleRate / 1000.0f));
+                    var milliseconds = (uint)(marker.Position / (WaveProperties.BuiltAsset.SampleRate / 1000.0f));
                     chunk.AddMarker(marker.Name, milliseconds.ToString());
 
                     markerChunk.Add(marker.Name, marker.Position);
