@@ -157,7 +157,7 @@ namespace WaveEncoder
             // "disabled"; a null or empty setting still enables them with the default range.
             bool doMultipleEncode = (StreamingBlockBytes == 0 && !string.Equals(encoding, "disabled", StringComparison.OrdinalIgnoreCase));
 
-            if (doMultipleEncode == true)
+            if (doMultipleEncode)
             {
                 // Multiple passes
 
@@ -207,20 +207,20 @@ namespace WaveEncoder
 
                 // The pick is the highest quality whose file is exactly as large as the
                 // lowest-quality file, so it costs no extra bytes.
-                FileInfo f = new FileInfo(encodingOutputFiles[0]);
+                FileInfo lowestQualityFile = new FileInfo(encodingOutputFiles[0]);
                 string selectedFile = encodingOutputFiles[0];
                 FileInfo baseFile = new FileInfo(encodingOutputFiles[baseEncodingIndex]);
                 for (int i = 0; i < iterations; i++)
                 {
-                    FileInfo t = new FileInfo(encodingOutputFiles[i]);
-                    if (t.Length == f.Length)
+                    FileInfo encodedFile = new FileInfo(encodingOutputFiles[i]);
+                    if (encodedFile.Length == lowestQualityFile.Length)
                     {
                         selectedFile = encodingOutputFiles[i];
                     }
                 }
                 // The saving is measured against the requested quality's output, not against the
                 // selected file.
-                Console.WriteLine("Using encoded file {0} - saved {1} bytes", selectedFile, baseFile.Length - f.Length);
+                Console.WriteLine("Using encoded file {0} - saved {1} bytes", selectedFile, baseFile.Length - lowestQualityFile.Length);
                 // Copy the file over
                 if (File.Exists(m_xmaFileName))
                 {
